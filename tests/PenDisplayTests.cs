@@ -3,6 +3,11 @@ using System.Windows.Forms;
 using SigUtil;
 using Xunit;
 
+// It sets environment variables, which other threads must not read meanwhile: it runs alone.
+[CollectionDefinition("Environment", DisableParallelization = true)]
+public class EnvironmentCollection { }
+
+[Collection("Environment")]
 public class PenDisplayTests
 {
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using SigUtil;
 using Xunit;
 
@@ -69,5 +70,25 @@ public class SigGenerateTests
         var sig = new SigGenerate();
         Assert.Null(sig.GetSignatureImageData(Blob(100, 50), Color.Red, Color.White, 200, 100, false, false, false, 0));
         Assert.Null(sig.GetSignatureImageData(new byte[] { 1, 2, 3 }, Color.Red, Color.White, 200, 100, false, false, false, 0));
+    }
+}
+
+public class EncryptedSignBlobTests
+{
+    [Fact]
+    public void OnlyTheKeyHolderReadsThePenData()
+    {
+        byte[] blob = SigGenerateTests.Blob(400, 200, new ushort[] { 1, 2, 3, 4 }, new ushort[] { 5, 6 });
+
+        byte[] encrypted = Convert.FromBase64String(new SigGenerate().GetEncryptedSignBlob(blob));
+
+        Assert.Equal(blob.Take(4), encrypted.Take(4));
+        int keyLength = BitConverter.ToInt32(encrypted, 4);
+        var holder = new CryptoRSA();
+        string keyFile = Path.Combine(Path.GetDirectoryName(typeof(EncryptedSignBlobTests).Assembly.Location), "data", "keyholder.xml");
+        Assert.True(holder.ImportKey(File.ReadAllBytes(keyFile), true));
+        Assert.True(holder.ImportRemoteSessionKey_AES(encrypted.Skip(8).Take(keyLength).ToArray()));
+        Assert.Equal(blob.Skip(8), holder.Decrypt_AES(encrypted.Skip(8 + keyLength).ToArray()));
+        Assert.Null(new SigGenerate().GetEncryptedSignBlob(new byte[] { 1, 2 }));
     }
 }
