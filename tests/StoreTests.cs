@@ -98,9 +98,18 @@ public class StoreTests : IDisposable
     [Fact]
     public void KeyContainerCertificateSignsByThumbprint()
     {
-        string container = "SigUtil test " + tag;
-        var owner = new CryptoRSA(container, CspProviderFlags.NoFlags);
-        Assert.NotNull(owner.ExportPublicKey());
+        // Mono's store (btls) drops a certificate's private key when one of the key's values starts
+        // with a zero byte (it encodes it as non-minimal DER); such a key is made anew.
+        string container;
+        CryptoRSA owner;
+        RSAParameters key;
+        do
+        {
+            container = "SigUtil test " + Guid.NewGuid().ToString("N");
+            owner = new CryptoRSA(container, CspProviderFlags.NoFlags);
+            Assert.NotNull(owner.ExportPublicKey());
+            key = owner.GetPrivRSA().ExportParameters(true);
+        } while (new[] { key.D, key.P, key.Q, key.DP, key.DQ, key.InverseQ }.Any(value => value[0] == 0));
         byte[] der = Certificate("CN=signer " + tag, "CN=signer " + tag, owner.GetPrivRSA(), owner.GetPrivRSA());
 
         Assert.True(CertStore.AddCertInMyStore(new X509Certificate(der), container, true));
