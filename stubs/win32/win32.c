@@ -145,6 +145,20 @@ static long der_length(const unsigned char *p, long max)
     return (q - p) + length;
 }
 
+/* The to-be-signed part of a signed structure SEQUENCE { toBeSigned, AlgorithmIdentifier, BIT STRING }:
+   its start, its length in *tbs_length (0 when it is not DER), and the end of the outer content in *end. */
+static const unsigned char *signed_tbs(const unsigned char *der, long length, long *tbs_length, const unsigned char **end)
+{
+    const unsigned char *p = der;
+    long content;
+    int tag, cls;
+    *tbs_length = 0;
+    if (ASN1_get_object(&p, &content, &tag, &cls, length) & 0x80) return der;
+    *end = p + content;
+    *tbs_length = der_length(p, content);
+    return p;
+}
+
 /* ---- crypt32: certificate stores ---- */
 
 #define CERT_STORE_PROV_SYSTEM 10
@@ -257,13 +271,13 @@ static BOOL mono_cert_hash(X509 *x, const unsigned char *der, long length, char 
     const EVP_MD *md;
     unsigned char hash[EVP_MAX_MD_SIZE];
     unsigned int hash_length;
-    const unsigned char *p = der;
-    long content;
-    int tag, cls;
-    if (ASN1_get_object(&p, &content, &tag, &cls, length) & 0x80) return 0;
+    const unsigned char *end;
+    long tbs_length;
+    const unsigned char *tbs = signed_tbs(der, length, &tbs_length, &end);
+    if (!tbs_length) return 0;
     if (!OBJ_find_sigid_algs(X509_get_signature_nid(x), &md_nid, NULL) || !(md = EVP_get_digestbynid(md_nid)))
         return 0;
-    EVP_Digest(p, der_length(p, content), hash, &hash_length, md, NULL);
+    EVP_Digest(tbs, tbs_length, hash, &hash_length, md, NULL);
     to_hex(hash, hash_length, hex);
     return 1;
 }
@@ -419,13 +433,10 @@ static BOOL decode_public_key(const unsigned char *der, uint32_t length, unsigne
 /* A signed structure: SEQUENCE { toBeSigned, AlgorithmIdentifier, BIT STRING }. */
 static BOOL decode_signed(const unsigned char *der, uint32_t length, unsigned char *out, uint32_t *outLength)
 {
-    const unsigned char *p = der, *alg_p, *sig_p;
-    long content;
-    int tag, cls;
+    const unsigned char *end, *alg_p, *sig_p;
+    long tbs_length;
     BOOL result = 0;
-    if (ASN1_get_object(&p, &content, &tag, &cls, length) & 0x80) { errno = EINVAL; return 0; }
-    long tbs_length = der_length(p, content);
-    const unsigned char *end = p + content;
+    const unsigned char *p = signed_tbs(der, length, &tbs_length, &end);
     alg_p = p + tbs_length;
     X509_ALGOR *alg = tbs_length ? d2i_X509_ALGOR(NULL, &alg_p, end - (p + tbs_length)) : NULL;
     sig_p = alg_p;
