@@ -38,7 +38,7 @@ public class StoreTests : IDisposable
         return Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
     }
 
-    static byte[] Certificate(string subject, string issuer, RSA subjectKey, RSA issuerKey)
+    static byte[] Certificate(string subject, string issuer, AsymmetricAlgorithm subjectKey, RSA issuerKey)
     {
         var builder = new MonoX509.X509CertificateBuilder(3)
         {
@@ -119,6 +119,10 @@ public class StoreTests : IDisposable
         var verifier = new CryptoRSA();
         Assert.True(verifier.ImportRemoteCertificate(new X509Certificate(der)));
         Assert.True(verifier.Verify(data, signature));
+        // A certificate whose key can't be read as RSA fails, and the earlier key is dropped.
+        Assert.False(verifier.ImportRemoteCertificate(new X509Certificate(Certificate("CN=dsa " + tag, "CN=dsa " + tag, new DSACryptoServiceProvider(1024), owner.GetPrivRSA()))));
+        Assert.NotEmpty(verifier.ErrorMessage);
+        Assert.False(verifier.Verify(data, signature));
     }
 
     [Fact]
@@ -133,6 +137,10 @@ public class StoreTests : IDisposable
         // Mono's key files record only the hash of the container's name, and that is what is listed.
         Assert.False(KeyContainers.isKeyAvailable(container));
         Assert.True(KeyContainers.isKeyAvailable(hashedName));
+        // Containers of another program keep their plain names; one listed after a shorter one is found.
+        foreach (string name in new[] { "t" + tag, "t" + tag + "x" })
+            File.WriteAllText(Path.Combine(Mono, "keypairs", "[1][" + name + "][-1].xml"), "<KeyPair><Properties><Container Name=\"" + name + "\" /></Properties></KeyPair>");
+        Assert.True(KeyContainers.isKeyAvailable("t" + tag + "x"));
 
         Assert.True(KeyContainers.DeleteContainer(container, false));
         Assert.False(KeyContainers.isKeyAvailable2(container));
@@ -143,7 +151,13 @@ public class StoreTests : IDisposable
     [Fact]
     public void SubjectNameComesFromARequest()
     {
-        var key = new RSACryptoServiceProvider(1024);
+        Assert.Equal("Request Subject", CryptoRSA.GetSubjectNameFromPKCS10(Request(1024)));
+        Assert.Equal("Request Subject", CryptoRSA.GetSubjectNameFromPKCS10(Request(2048)));
+    }
+
+    static string Request(int bits)
+    {
+        var key = new RSACryptoServiceProvider(bits);
         ASN1 publicKeyInfo = new ASN1(Certificate("CN=x", "CN=x", key, key))[0][6];
         var info = new ASN1(0x30);
         info.Add(new ASN1(0x02, new byte[] { 0 }));
@@ -158,6 +172,6 @@ public class StoreTests : IDisposable
         request.Add(algorithm);
         request.Add(new ASN1(0x03, new byte[] { 0 }.Concat(key.SignData(info.GetBytes(), "SHA1")).ToArray()));
 
-        Assert.Equal("Request Subject", CryptoRSA.GetSubjectNameFromPKCS10(Convert.ToBase64String(request.GetBytes())));
+        return Convert.ToBase64String(request.GetBytes());
     }
 }

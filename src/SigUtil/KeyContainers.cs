@@ -126,6 +126,8 @@ namespace SigUtil
                     // to continue it until the call returns false.
                     dwFlags = 0;
                     alContainers.Add(sb.ToString());
+                    // Each call gets the whole buffer again: the last one set the length to the name it copied.
+                    ContainerNameLen = 256;
                 }
                 if (hProv != IntPtr.Zero)
                 {

@@ -107,6 +107,7 @@ namespace SigUtil
 					image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
 					byte[] png = stream.ToArray();
 					stream.Close();
+					image.Dispose();
 
 					string sigImageData = System.Convert.ToBase64String(png);
 					OutputDebugString("SignUtil :: Out GetSignatureImageData");

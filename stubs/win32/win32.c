@@ -567,7 +567,8 @@ BOOL CryptGetProvParam(PROVIDER *hProv, uint32_t param, char *data, uint32_t *da
     if ((flags & CRYPT_FIRST) || !hProv->names) list_containers(hProv);
     if (hProv->next >= hProv->count) { errno = ENOENT; return 0; }   /* ERROR_NO_MORE_ITEMS */
     BOOL result;
-    if (size_check(data, dataLength, hProv->longest + 1, &result))   /* the longest name's size, as Windows gives */
+    if (size_check(data, dataLength, strlen(hProv->names[hProv->next]) + 1, &result))   /* the size copied */
         strcpy(data, hProv->names[hProv->next++]);
+    else *dataLength = hProv->longest + 1;   /* too small, or no buffer: the longest name's size, as Windows gives */
     return result;
 }
