@@ -156,10 +156,9 @@ namespace SigUtil
                     hCertContext = Win32.CertFindCertificateInStore(hStore, X509_ASN_ENCODING, 0, CERT_FIND_ISSUER_STR, Issuer, hCertContext);
                     if (hCertContext != IntPtr.Zero)
                     {
-                        CertificateContext ctx = new CertificateContext();
                         // The encoded bytes are copied out before the context is freed, so the
                         // returned certificate does not depend on the native memory.
-                        ctx = (CertificateContext)Marshal.PtrToStructure(hCertContext, typeof(CertificateContext));
+                        CertificateContext ctx = (CertificateContext)Marshal.PtrToStructure(hCertContext, typeof(CertificateContext));
                         byte[] pbCertEncoded = new byte[ctx.cbCertEncoded];
                         Marshal.Copy(ctx.pbCertEncoded, pbCertEncoded, 0, (int)ctx.cbCertEncoded);
                         cert = new X509Certificate(pbCertEncoded);
@@ -212,8 +211,7 @@ namespace SigUtil
                     hCertContext = Win32.CertFindCertificateInStore(hStore, X509_ASN_ENCODING, 0, CERT_FIND_ISSUER_STR, Issuer, hCertContext);
                     while (hCertContext != IntPtr.Zero)
                     {
-                        CertificateContext ctx = new CertificateContext();
-                        ctx = (CertificateContext)Marshal.PtrToStructure(hCertContext, typeof(CertificateContext));
+                        CertificateContext ctx = (CertificateContext)Marshal.PtrToStructure(hCertContext, typeof(CertificateContext));
                         byte[] pbCertEncoded = new byte[ctx.cbCertEncoded];
                         Marshal.Copy(ctx.pbCertEncoded, pbCertEncoded, 0, (int)ctx.cbCertEncoded);
                         X509Certificate XCert = new X509Certificate(pbCertEncoded);

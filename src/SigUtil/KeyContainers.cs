@@ -30,7 +30,6 @@ namespace SigUtil
         {
             string Provider = MS_ENHANCED_PROV;
             IntPtr hProv = IntPtr.Zero;
-            IntPtr hHash = IntPtr.Zero;
             uint ProvType = PROV_RSA_FULL;
             uint Flags = CRYPT_DELETEKEYSET;
 
@@ -58,7 +57,6 @@ namespace SigUtil
         {
             string Provider = MS_ENHANCED_PROV;
             IntPtr hProv = IntPtr.Zero;
-            IntPtr hHash = IntPtr.Zero;
             UInt32 ProvType = PROV_RSA_FULL;
             UInt32 Flags = 0;
 
@@ -102,7 +100,6 @@ namespace SigUtil
         private static string[] GetContainerNames()
         {
             ArrayList alContainers = new ArrayList();
-            byte[] ContainerName = new byte[256];
             uint ContainerNameLen = 256;
             string Provider = MS_ENHANCED_PROV;
             string Container = null;
@@ -110,7 +107,6 @@ namespace SigUtil
             uint Flags = CRYPT_VERIFYCONTEXT;
             uint Param = PP_ENUMCONTAINERS;
             IntPtr hProv = IntPtr.Zero;
-            IntPtr hHash = IntPtr.Zero;
             uint dwFlags = CRYPT_FIRST;
 
             try
@@ -118,7 +114,6 @@ namespace SigUtil
                 // A verify context with no container name lets the provider list containers
                 // without opening any one of them.
                 if (!Win32.CryptAcquireContext(ref hProv, Container, Provider, ProvType, Flags)) return null;
-                ASCIIEncoding ascii = new ASCIIEncoding();
                 StringBuilder sb = new StringBuilder(256);
                 while (Win32.CryptGetProvParam(hProv, Param, sb, ref ContainerNameLen, dwFlags))
                 {
