@@ -102,7 +102,7 @@ namespace SigUtil
                             ckpi.pwszContainerName = container;
                             ckpi.dwProvType = PROV_RSA_FULL;
                             ckpi.pwszProvName = MS_ENHANCED_PROV;
-                            ckpi.dwKeySpec = 1; // AT_SIGNATURE
+                            ckpi.dwKeySpec = 1; // AT_KEYEXCHANGE
                             //map private key with certificate
                             IntPtr lpPtr = Marshal.AllocHGlobal(Marshal.SizeOf(ckpi));
                             Marshal.StructureToPtr(ckpi, lpPtr, false);
