@@ -31,7 +31,7 @@ namespace SigUtil
         Primary Methods
         =============================================*/
         /* **********************************************************
-			M1. String GetEncryptedSignBlob()
+			String GetEncryptedSignBlob()
 		********************************************************** */
         public string GetEncryptedSignBlob(Byte[] UnencryptedSigBytes)
 		{
@@ -87,7 +87,7 @@ namespace SigUtil
 			}
 		}
         /* **********************************************************
-			M3. string GetSignatureImageData()
+			string GetSignatureImageData()
 		********************************************************** */
         public string GetSignatureImageData(Byte[] UnencryptedSigBytes, Color lncolor, Color bkcolor, int width, int height, bool bCenter, bool bTransparency, bool bMaxUpScaleFactor, float fUpScalePercent)
 		{
